@@ -2,6 +2,7 @@ using System.Windows;
 using System.Text;
 using System.IO;
 using System;
+using PalDefender.Management.Server;
 
 namespace PalDefender.Management.Serve
 {

@@ -1,0 +1,20 @@
+namespace Server.Tests;
+
+public class StartTests
+{
+    [Fact]
+    public async Task ApiNeedsKeyWhileSwaggerUiAnswersWithout()
+    {
+        var client = await TestHost.StartAsync();
+        client.DefaultRequestHeaders.Remove("X-API-Key");
+
+        var api = await client.GetAsync("api/players");
+        Assert.Equal(401, (int)api.StatusCode);
+        Assert.Contains("MISSING_API_KEY", await api.Content.ReadAsStringAsync());
+
+        var ui = await client.GetAsync("");
+        Assert.Equal(200, (int)ui.StatusCode);
+        Assert.Contains("swagger-ui", await ui.Content.ReadAsStringAsync());
+        Assert.Equal(200, (int)(await client.GetAsync("swagger/v1/swagger.json")).StatusCode);
+    }
+}
