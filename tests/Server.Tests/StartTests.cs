@@ -18,3 +18,22 @@ public class StartTests
         Assert.Equal(200, (int)(await client.GetAsync("swagger/v1/swagger.json")).StatusCode);
     }
 }
+
+public class ApiKeyTests
+{
+    [Fact]
+    public async Task OnlyTheConfiguredKeyPassesExactly()
+    {
+        var client = await TestHost.StartAsync();
+        Assert.Equal(200, (int)(await client.GetAsync("api/update/version")).StatusCode);
+
+        foreach (var wrong in new[] { TestHost.ApiKey.ToUpperInvariant(), "" })
+        {
+            client.DefaultRequestHeaders.Remove("X-API-Key");
+            client.DefaultRequestHeaders.Add("X-API-Key", wrong);
+            var response = await client.GetAsync("api/update/version");
+            Assert.Equal(403, (int)response.StatusCode);
+            Assert.Contains("INVALID_API_KEY", await response.Content.ReadAsStringAsync());
+        }
+    }
+}

@@ -1,4 +1,8 @@
 using System.Net;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 using System.Net.Sockets;
 using PalDefender.Management.Server;
 
@@ -32,5 +36,38 @@ public static class TestHost
             try { await client.GetAsync("swagger/v1/swagger.json"); return client; }
             catch (HttpRequestException) when (i < 100) { await Task.Delay(100); }
         }
+    }
+}
+
+/// <summary>A loopback HTTP server standing for PalDefender's or the game server's REST API: records each request, answers with Reply.</summary>
+public sealed class FakeApi
+{
+    public record Call(string Method, string Path, string Body, string Auth);
+
+    private readonly List<Call> _calls = new();
+    public Func<Call, (int Status, string Body)> Reply = call => (200, "{\"ok\":true}");
+    public string Url { get; private set; } = "";
+
+    public Call[] Calls { get { lock (_calls) return _calls.ToArray(); } }
+
+    public static async Task<FakeApi> StartAsync()
+    {
+        var fake = new FakeApi { Url = $"http://127.0.0.1:{TestHost.FreePort()}" };
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls(fake.Url);
+        builder.Logging.ClearProviders();
+        var app = builder.Build();
+        app.Run(async ctx =>
+        {
+            var body = await new StreamReader(ctx.Request.Body).ReadToEndAsync();
+            var call = new Call(ctx.Request.Method, ctx.Request.Path, body, ctx.Request.Headers.Authorization.ToString());
+            lock (fake._calls) fake._calls.Add(call);
+            var (status, text) = fake.Reply(call);
+            ctx.Response.StatusCode = status;
+            ctx.Response.ContentType = "application/json";
+            await ctx.Response.WriteAsync(text);
+        });
+        await app.StartAsync();
+        return fake;
     }
 }

@@ -38,10 +38,10 @@ namespace PalDefender.Management.Server.Middleware
                 return;
             }
 
-            var configApiKey = _configuration["ApiKey"] ?? "";
-            // Both sides are trimmed and compared without regard to case, so "abc " and "ABC"
-            // match.
-            if (!string.Equals(extractedApiKey.ToString().Trim(), configApiKey.Trim(), StringComparison.OrdinalIgnoreCase))
+            var configApiKey = _configuration["Management:ApiKey"] ?? "";
+            // Both sides are trimmed and then compared exactly, so "abc " matches "abc" but "ABC"
+            // does not.
+            if (!string.Equals(extractedApiKey.ToString().Trim(), configApiKey.Trim(), StringComparison.Ordinal))
             {
                 context.Response.StatusCode = StatusCodes.Status403Forbidden;
                 context.Response.ContentType = "application/json";

@@ -752,9 +752,9 @@ namespace PalDefender.Management.Server.Services
             return await response.Content.ReadAsStringAsync();
         }
 
-        public async Task<string> GiveProgressionAsync(string playerId, int exp, int targetLevel, int count)
+        public async Task<string> GiveProgressionAsync(string playerId, int exp, int techPoints, int lifmunks)
         {
-            var payload = new { exp };
+            var payload = new { exp, techPoints, lifmunks };
             var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
             var response = await _httpClient.PostAsync($"v1/pdapi/give/progression/{playerId}", content);
             response.EnsureSuccessStatusCode();
