@@ -4,6 +4,9 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Collections.Concurrent;
 using PalDefender.Management.Server;
 
 namespace Server.Tests;
@@ -12,6 +15,15 @@ namespace Server.Tests;
 public static class TestHost
 {
     public const string ApiKey = "test-key";
+
+    public static JsonElement Json(this string text) => JsonDocument.Parse(text).RootElement;
+
+    public static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "server-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
 
     public static int FreePort()
     {
@@ -69,5 +81,50 @@ public sealed class FakeApi
         });
         await app.StartAsync();
         return fake;
+    }
+}
+
+/// <summary>A loopback RCON server: checks each packet's framing, records the commands, answers auth with the request's id or -1 on a wrong password.</summary>
+public sealed class FakeRcon
+{
+    public const string Password = "rcon-pass";
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    public readonly ConcurrentQueue<string> Commands = new();
+
+    public FakeRcon()
+    {
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true) _ = ServeAsync(await _listener.AcceptTcpClientAsync());
+        });
+    }
+
+    public string[] Settings(string password = Password) =>
+        new[] { "--Rcon:Host=127.0.0.1", $"--Rcon:Port={((IPEndPoint)_listener.LocalEndpoint).Port}", $"--Rcon:Password={password}" };
+
+    private async Task ServeAsync(TcpClient client)
+    {
+        using var _ = client;
+        var stream = client.GetStream();
+        var head = new byte[4];
+        while (await stream.ReadAtLeastAsync(head, 4, false) == 4)
+        {
+            // The prefix counts id, type, body and the two closing nulls.
+            var packet = new byte[BitConverter.ToInt32(head)];
+            await stream.ReadExactlyAsync(packet);
+            if (packet[^1] != 0 || packet[^2] != 0) return;
+            int id = BitConverter.ToInt32(packet, 0), type = BitConverter.ToInt32(packet, 4);
+            var body = Encoding.UTF8.GetString(packet, 8, packet.Length - 10);
+            if (type == 2) Commands.Enqueue(body);
+            await stream.WriteAsync(type == 3 ? Packet(body == Password ? id : -1, 2, "") : Packet(id, 0, "done " + body));
+        }
+    }
+
+    private static byte[] Packet(int id, int type, string body)
+    {
+        var bytes = Encoding.UTF8.GetBytes(body);
+        return BitConverter.GetBytes(10 + bytes.Length).Concat(BitConverter.GetBytes(id)).Concat(BitConverter.GetBytes(type))
+            .Concat(bytes).Concat(new byte[2]).ToArray();
     }
 }

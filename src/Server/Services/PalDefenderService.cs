@@ -864,7 +864,7 @@ namespace PalDefender.Management.Server.Services
                     }
                     else
                     {
-                        var payload = new { userId, userID = userId, name = userId };
+                        var payload = new Dictionary<string, string> { ["userId"] = userId, ["userID"] = userId, ["name"] = userId };
                         var json = JsonSerializer.Serialize(payload);
                         var content = new StringContent(json, Encoding.UTF8, "application/json");
                         resp = await _httpClient.PostAsync(path[0], content);
