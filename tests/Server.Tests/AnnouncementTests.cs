@@ -32,7 +32,7 @@ public class WelcomeTests
         var players = "{\"Players\":[" + Alice + "]}";
         pd.Reply = call => (200, call.Path == "/v1/pdapi/players" ? players : "{}");
         await TestHost.StartAsync($"--PalDefender:BaseUrl={pd.Url}", "--Announcement:WelcomeMessage=Welcome {player}!");
-        while (!pd.Calls.Any(c => c.Path == "/v1/pdapi/players")) await Task.Delay(100);
+        for (var i = 0; i < 100 && !pd.Calls.Any(c => c.Path == "/v1/pdapi/players"); i++) await Task.Delay(100);
 
         players = "{\"Players\":[" + Alice + "," + Bob + "]}";
         await Task.Delay(TimeSpan.FromSeconds(33));
