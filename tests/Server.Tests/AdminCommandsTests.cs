@@ -29,7 +29,7 @@ public class AdminCommandsTests
     }
 
     private static async Task<string> Message(HttpResponseMessage response) =>
-        (await response.Content.ReadAsStringAsync()).Json().EnumerateObject().First(p => p.Name.ToLower() == "message").Value.GetString();
+        (await response.Content.ReadAsStringAsync()).Json().GetProperty("message").GetString();
 
     [Fact]
     public async Task GameToolsWriteALineAndReturnTheModsAnswer()
