@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Json;
 
 namespace Server.Tests;
@@ -6,7 +7,7 @@ namespace Server.Tests;
 public class AdminCommandsTests
 {
     /// <summary>Plays the mod: answers the newest line of the command file in the result file.</summary>
-    private static (string Commands, string[] Settings) StartMod()
+    internal static (string Commands, string[] Settings) StartMod()
     {
         var dir = TestHost.TempDir();
         string commands = Path.Combine(dir, "cmd.txt"), results = Path.Combine(dir, "result.txt");
@@ -20,7 +21,7 @@ public class AdminCommandsTests
                 await Task.Delay(50);
                 var lines = File.ReadAllLines(commands);
                 if (lines.Length == seen) continue;
-                // A game tick later, as the mod would; teleport clears the result file after writing its line.
+                // A game tick later, as the mod would.
                 await Task.Delay(300);
                 File.WriteAllText(results, "ran " + lines[(seen = lines.Length) - 1]);
             }
@@ -89,5 +90,30 @@ public class AdminCommandsTests
         Assert.Equal("未配置AdminCommands路径", await Message(await client.PostAsync("api/gametools/time/6", null)));
         Assert.Equal(500, (int)(await client.PostAsJsonAsync("api/remote/execute", new { command = "heal" })).StatusCode);
         Assert.Equal(500, (int)(await client.PostAsJsonAsync("api/teleport/coords", new { playerName = "Alice" })).StatusCode);
+    }
+}
+
+[CollectionDefinition("culture", DisableParallelization = true)]
+public class CultureCollection { }
+
+/// <summary>Jobs 13 and 17 on a server whose culture writes decimals with a comma; it runs alone, as the culture is the process's.</summary>
+[Collection("culture")]
+public class CommaCultureTests
+{
+    [Fact]
+    public async Task CoordinatesKeepTheirDecimalPoint()
+    {
+        var (commands, settings) = AdminCommandsTests.StartMod();
+        var client = await TestHost.StartAsync(settings);
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        CultureInfo.DefaultThreadCurrentCulture = comma;
+        try
+        {
+            await client.PostAsJsonAsync("api/gametools/teleport/coords", new { playerName = "Alice", x = 1.5, y = 2, z = 3 });
+            await client.PostAsJsonAsync("api/teleport/coords", new { playerName = "Alice", x = 1.5, y = 2, z = 3 });
+        }
+        finally { CultureInfo.DefaultThreadCurrentCulture = null; }
+        Assert.Equal(new[] { "tpto Alice 1.5 2 3", "tpto Alice 1.5 2 3" }, File.ReadAllLines(commands));
     }
 }

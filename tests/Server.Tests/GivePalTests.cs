@@ -28,7 +28,7 @@ public class GivePalTests
     [Fact]
     public async Task EachKindOfPalTakesItsRoute()
     {
-        var rcon = new FakeRcon();
+        var rcon = new FakeRcon { Answer = command => "Spawned \"BOSS_QueenBee\" for p1" };
         var s = await StartAsync(rcon.Settings());
 
         await s.Client.PostAsJsonAsync("api/items/givepal/p1", new { palId = "Foxparks", level = 10 });
@@ -42,6 +42,7 @@ public class GivePalTests
 
         var boss = await s.Client.PostAsJsonAsync("api/items/givepal/p1", new { palId = "QueenBee_2", level = 50, isBoss = true });
         Assert.Equal(200, (int)boss.StatusCode);
+        Assert.Equal("Spawned \"BOSS_QueenBee\" for p1", (await boss.Content.ReadAsStringAsync()).Json().GetProperty("rcon").GetString());
         Assert.Equal(new[] { "givepal p1 BOSS_QueenBee 50" }, rcon.Commands);
         Assert.Empty(s.Templates);
     }

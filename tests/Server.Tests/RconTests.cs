@@ -16,6 +16,11 @@ public class RconTests
         await client.PostAsJsonAsync("api/gametools/teleport/player-to-me", new { steamId = "steam_2" });
         await client.PostAsJsonAsync("api/gametools/kill", new { steamId = "steam_3", reason = "bye" });
         Assert.Equal(new[] { "TeleportToPlayer steam_1", "TeleportToMe steam_2", "Kick steam_3 bye" }, rcon.Commands);
+
+        // Requests that arrive together share the one connection, each reading its own answer.
+        var together = Enumerable.Range(4, 8).Select(async i =>
+            (await (await client.PostAsJsonAsync("api/gametools/kill", new { steamId = $"steam_{i}", reason = "" })).Content.ReadAsStringAsync()).Json().GetProperty("message").GetString());
+        Assert.Equal(Enumerable.Range(4, 8).Select(i => $"done Kick steam_{i}"), await Task.WhenAll(together).WaitAsync(TimeSpan.FromSeconds(20)));
     }
 
     [Fact]

@@ -35,5 +35,10 @@ public class ApiKeyTests
             Assert.Equal(403, (int)response.StatusCode);
             Assert.Contains("INVALID_API_KEY", await response.Content.ReadAsStringAsync());
         }
+
+        var unset = await TestHost.StartAsync("--Management:ApiKey=");
+        unset.DefaultRequestHeaders.Remove("X-API-Key");
+        unset.DefaultRequestHeaders.Add("X-API-Key", "");
+        Assert.Equal(403, (int)(await unset.GetAsync("api/update/version")).StatusCode);
     }
 }

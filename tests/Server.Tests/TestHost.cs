@@ -90,6 +90,7 @@ public sealed class FakeRcon
     public const string Password = "rcon-pass";
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     public readonly ConcurrentQueue<string> Commands = new();
+    public Func<string, string> Answer = command => "done " + command;
 
     public FakeRcon()
     {
@@ -117,7 +118,7 @@ public sealed class FakeRcon
             int id = BitConverter.ToInt32(packet, 0), type = BitConverter.ToInt32(packet, 4);
             var body = Encoding.UTF8.GetString(packet, 8, packet.Length - 10);
             if (type == 2) Commands.Enqueue(body);
-            await stream.WriteAsync(type == 3 ? Packet(body == Password ? id : -1, 2, "") : Packet(id, 0, "done " + body));
+            await stream.WriteAsync(type == 3 ? Packet(body == Password ? id : -1, 2, "") : Packet(id, 0, Answer(body)));
         }
     }
 

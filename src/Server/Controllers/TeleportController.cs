@@ -71,7 +71,7 @@ public class TeleportController : ControllerBase
             if (string.IsNullOrEmpty(request.PlayerName))
                 return BadRequest(new { Code = "NO_PLAYER", Message = "请指定玩家名" });
 
-            var cmd = $"tpto {request.PlayerName} {request.X} {request.Y} {request.Z}";
+            var cmd = FormattableString.Invariant($"tpto {request.PlayerName} {request.X} {request.Y} {request.Z}");
             await WriteRemoteCommandAsync(cmd);
             var result = await WaitForResultAsync();
             return Ok(new { Status = true, Message = result, Position = new { X = request.X, Y = request.Y, Z = request.Z } });
@@ -89,6 +89,9 @@ public class TeleportController : ControllerBase
         var dir = Path.GetDirectoryName(CommandFilePath);
         if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
             Directory.CreateDirectory(dir);
+        // 先清空结果文件再写命令，Mod 很快写回的结果不会被清掉
+        var resultFile = _configuration["AdminCommandsMod:RemoteResultFile"] ?? "";
+        if (System.IO.File.Exists(resultFile)) { try { System.IO.File.WriteAllText(resultFile, ""); } catch { } }
         await System.IO.File.AppendAllTextAsync(CommandFilePath, cmd + "\n");
     }
 
@@ -97,8 +100,6 @@ public class TeleportController : ControllerBase
         var resultFile = _configuration["AdminCommandsMod:RemoteResultFile"] ?? "";
         if (string.IsNullOrEmpty(resultFile) || !System.IO.File.Exists(resultFile))
             return "命令已发送（未获取到执行结果，可能 Mod 未安装或未启动）";
-
-        try { System.IO.File.WriteAllText(resultFile, ""); } catch { }
 
         for (int i = 0; i < 30; i++)
         {

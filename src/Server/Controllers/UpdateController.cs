@@ -49,7 +49,7 @@ namespace PalDefender.Management.Server.Controllers
             if (files.Length == 0)
                 return NotFound(new { message = "update 目录为空" });
 
-            var tempZip = Path.Combine(Path.GetTempPath(), $"palClient_update_{DateTime.Now:yyyyMMddHHmmss}.zip");
+            var tempZip = Path.Combine(Path.GetTempPath(), $"palClient_update_{DateTime.Now:yyyyMMddHHmmss}_{Guid.NewGuid():N}.zip");
             ZipFile.CreateFromDirectory(updateDir, tempZip);
 
             var fileBytes = System.IO.File.ReadAllBytes(tempZip);

@@ -40,8 +40,8 @@ namespace PalDefender.Management.Server.Middleware
 
             var configApiKey = _configuration["Management:ApiKey"] ?? "";
             // Both sides are trimmed and then compared exactly, so "abc " matches "abc" but "ABC"
-            // does not.
-            if (!string.Equals(extractedApiKey.ToString().Trim(), configApiKey.Trim(), StringComparison.Ordinal))
+            // does not. An unset key lets no request in.
+            if (string.IsNullOrWhiteSpace(configApiKey) || !string.Equals(extractedApiKey.ToString().Trim(), configApiKey.Trim(), StringComparison.Ordinal))
             {
                 context.Response.StatusCode = StatusCodes.Status403Forbidden;
                 context.Response.ContentType = "application/json";

@@ -168,9 +168,8 @@ namespace PalDefender.Management.Server.Services
                         .ToHashSet();
                     // Any tracked UID not in the latest online set is dropped, so a player who
                     // leaves and rejoins between polls gets a fresh welcome. If the player list
-                    // call fails or returns unparsable JSON, ParsePlayers yields an empty list and
-                    // every tracked player is dropped, so they will all be welcomed again on the
-                    // next successful poll.
+                    // call fails or returns unparsable JSON, the catch below skips this poll and
+                    // the tracked players stay.
                     foreach (var uid in _onlinePlayers.Keys.ToList())
                     {
                         if (!offlineUids.Contains(uid))
@@ -210,7 +209,11 @@ namespace PalDefender.Management.Server.Services
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // 无法解析的列表不等于无人在线，交给调用方跳过本轮
+                throw new InvalidDataException("玩家列表解析失败：" + ex.Message, ex);
+            }
             return result;
         }
     }

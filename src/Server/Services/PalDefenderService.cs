@@ -185,7 +185,7 @@ namespace PalDefender.Management.Server.Services
                         var rconCmd = $"givepal {playerId} {bossCode} {level}";
                         var rconRet = await _rconService.SendCommandAsync(rconCmd);
                         Console.WriteLine($"[GivePal] RCON响应: {rconRet}");
-                        return $"{{\"success\":true,\"message\":\"Boss帕鲁发放成功\",\"rcon\":\"{rconRet}\"}}";
+                        return $"{{\"success\":true,\"message\":\"Boss帕鲁发放成功\",\"rcon\":{JsonSerializer.Serialize(rconRet)}}}";
                     }
                     catch (Exception ex)
                     {

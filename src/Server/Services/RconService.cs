@@ -16,6 +16,8 @@ namespace PalDefender.Management.Server.Services
         private NetworkStream? _stream;
         private int _packetId = 1;
         private readonly object _lock = new();
+        // 连接、认证和每条命令的收发共用这把锁，并发请求不会交错使用同一连接
+        private readonly SemaphoreSlim _sendLock = new(1, 1);
 
         public RconService(IConfiguration configuration)
         {
@@ -30,22 +32,33 @@ namespace PalDefender.Management.Server.Services
         /// </summary>
         public async Task ConnectAsync()
         {
-            // Each connect creates a new client and stream and replaces the old fields.
-            _tcpClient = new TcpClient();
-            await _tcpClient.ConnectAsync(_host, _port);
-            _stream = _tcpClient.GetStream();
-            
-            // 发送认证包
-            var authPacket = BuildPacket(0, 3, _password);
-            await _stream.WriteAsync(authPacket);
-            
-            // 读取认证响应
-            var (responseId, _) = await ReadPacketAsync();
-            // The server answers a failed login with packet id -1. Any other id counts as
-            // authenticated.
-            if (responseId == -1)
+            await _sendLock.WaitAsync();
+            try
             {
-                throw new Exception("RCON 认证失败：密码错误");
+                // Each connect closes the old client, then creates a new client and stream.
+                _tcpClient?.Close();
+                _tcpClient = new TcpClient();
+                await _tcpClient.ConnectAsync(_host, _port);
+                _stream = _tcpClient.GetStream();
+                
+                // 发送认证包
+                var authPacket = BuildPacket(0, 3, _password);
+                await _stream.WriteAsync(authPacket);
+                
+                // 读取认证响应
+                var (responseId, _) = await ReadPacketAsync();
+                // The server answers a failed login with packet id -1, and a missing or short reply
+                // reads as -1 too. Any other id counts as authenticated.
+                if (responseId == -1)
+                {
+                    // 关闭连接，下一条命令会重新连接并认证
+                    _tcpClient.Close();
+                    throw new Exception("RCON 认证失败：密码错误");
+                }
+            }
+            finally
+            {
+                _sendLock.Release();
             }
         }
 
@@ -64,13 +77,21 @@ namespace PalDefender.Management.Server.Services
                 }
             }
 
-            // Ids start at 1 and count up per command. Type 2 runs the command.
-            var packet = BuildPacket(_packetId++, 2, command); // type 2 = SERVERDATA_EXECCOMMAND
-            await _stream!.WriteAsync(packet);
-            
-            // Only the first response packet is read. Its id is ignored and its body is returned.
-            var (_, responseBody) = await ReadPacketAsync();
-            return responseBody;
+            await _sendLock.WaitAsync();
+            try
+            {
+                // Ids start at 1 and count up per command. Type 2 runs the command.
+                var packet = BuildPacket(_packetId++, 2, command); // type 2 = SERVERDATA_EXECCOMMAND
+                await _stream!.WriteAsync(packet);
+                
+                // Only the first response packet is read. Its id is ignored and its body is returned.
+                var (_, responseBody) = await ReadPacketAsync();
+                return responseBody;
+            }
+            finally
+            {
+                _sendLock.Release();
+            }
         }
 
         /// <summary>
@@ -176,8 +197,8 @@ namespace PalDefender.Management.Server.Services
         /// </summary>
         public async Task<string> TeleportPlayerToCoordsV2Async(string playerName, float x, float y, float z)
         {
-            // The float values are formatted with the current culture's ToString.
-            return await SendCommandAsync($"tp {playerName} {x} {y} {z}");
+            // The float values are formatted with the invariant culture, so decimals keep their point.
+            return await SendCommandAsync(FormattableString.Invariant($"tp {playerName} {x} {y} {z}"));
         }
 
         /// <summary>
@@ -210,7 +231,7 @@ namespace PalDefender.Management.Server.Services
         {
             var sizeBuffer = new byte[4];
             var bytesRead = await _stream!.ReadAsync(sizeBuffer, 0, 4);
-            if (bytesRead < 4) return (0, "");
+            if (bytesRead < 4) return (-1, "");
             
             var size = BitConverter.ToInt32(sizeBuffer, 0);
             var packetBuffer = new byte[size];
@@ -224,7 +245,7 @@ namespace PalDefender.Management.Server.Services
                 total += read;
             }
             bytesRead = total;
-            if (bytesRead < size) return (0, "");
+            if (bytesRead < size) return (-1, "");
             
             var id = BitConverter.ToInt32(packetBuffer, 0);
             var body = Encoding.UTF8.GetString(packetBuffer, 8, size - 10);
