@@ -65,8 +65,7 @@ namespace PalDefender.Management.Server.Services
             var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
             var response = await _httpClient.PostAsync("v1/pdapi/Broadcast", content);
             response.EnsureSuccessStatusCode();
-            var ret = await response.Content.ReadAsStringAsync();
-            return ret;
+            return await response.Content.ReadAsStringAsync();
         }
 
         public async Task<string> SendPlayerMessageAsync(string userId, string message, string type = "PlayerChat")
@@ -275,7 +274,7 @@ namespace PalDefender.Management.Server.Services
             // This table is separate from, and much larger than, the one in GetBossCode. The same
             // id can therefore resolve differently on the RCON path and the template path. Some
             // targets use the RAID_ or GYM_ prefix, and one entry maps to itself with no prefix.
-            var bossCodesFromCfg = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            var templateBossCodes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["Alpaca"] = "BOSS_Alpaca",
                 ["AmaterasuWolf"] = "BOSS_AmaterasuWolf",
@@ -608,7 +607,7 @@ namespace PalDefender.Management.Server.Services
                 {
                     actualPalId = palId;
                 }
-                else if (bossCodesFromCfg.TryGetValue(palId, out var bossCode))
+                else if (templateBossCodes.TryGetValue(palId, out var bossCode))
                 {
                     actualPalId = bossCode;
                 }
@@ -619,7 +618,7 @@ namespace PalDefender.Management.Server.Services
                     if (lastUnderscore > 0 && int.TryParse(palId.Substring(lastUnderscore + 1), out _))
                     {
                         baseId = palId.Substring(0, lastUnderscore);
-                        if (bossCodesFromCfg.TryGetValue(baseId, out var matchedCode))
+                        if (templateBossCodes.TryGetValue(baseId, out var matchedCode))
                         {
                             actualPalId = matchedCode;
                         }
@@ -662,21 +661,21 @@ namespace PalDefender.Management.Server.Services
             // negative omits both blocks.
             if (enhancementLevel > 0)
             {
-                int gongfang = Math.Clamp(enhancementLevel, 0, 20);
+                int soulLevel = Math.Clamp(enhancementLevel, 0, 20);
                 templateData["PalSouls"] = new Dictionary<string, int>
                 {
-                    ["Health"] = gongfang,
-                    ["Attack"] = gongfang,
-                    ["Defense"] = gongfang,
-                    ["CraftSpeed"] = gongfang
+                    ["Health"] = soulLevel,
+                    ["Attack"] = soulLevel,
+                    ["Defense"] = soulLevel,
+                    ["CraftSpeed"] = soulLevel
                 };
-                int ivgongfang = Math.Clamp(enhancementLevel, 0, 100);
+                int ivValue = Math.Clamp(enhancementLevel, 0, 100);
                 templateData["IVs"] = new Dictionary<string, int>
                 {
-                    ["Health"] = ivgongfang,
-                    ["AttackMelee"] = ivgongfang,
-                    ["AttackShot"] = ivgongfang,
-                    ["Defense"] = ivgongfang
+                    ["Health"] = ivValue,
+                    ["AttackMelee"] = ivValue,
+                    ["AttackShot"] = ivValue,
+                    ["Defense"] = ivValue
                 };
             }
 
@@ -684,8 +683,8 @@ namespace PalDefender.Management.Server.Services
             {
                 // Condensed is clamped to at most 50. Zero or negative leaves the key out
                 // entirely.
-                int sudutong = Math.Clamp(condensedLevel, 0, 50);
-                templateData["CondensedPals"] = sudutong;
+                int condensedPals = Math.Clamp(condensedLevel, 0, 50);
+                templateData["CondensedPals"] = condensedPals;
             }
 
             // A GUID name keeps concurrent gives from overwriting each other's template file. The
