@@ -54,9 +54,9 @@ public class PunishmentController : ControllerBase
         try
         {
             // 始终使用智能解封，自动尝试Steam和EOS两种ID格式
-            var (success, message, usedAltId) = await _palDefenderService.SmartUnbanAsync(userId);
+            var (success, message, requiresRestart) = await _palDefenderService.SmartUnbanAsync(userId);
             if (success)
-                return Ok(new { Status = "OK", Message = message, UsedAltId = usedAltId });
+                return Ok(new { Status = "OK", Message = message, UsedAltId = requiresRestart });
             else
                 return BadRequest(new { Code = "UNBAN_FAILED", Message = message });
         }
@@ -81,9 +81,9 @@ public class PunishmentController : ControllerBase
     [HttpPost("unban/smart/{userId}")]
     public async Task<IActionResult> SmartUnban(string userId)
     {
-        var (success, message, usedAltId) = await _palDefenderService.SmartUnbanAsync(userId);
+        var (success, message, requiresRestart) = await _palDefenderService.SmartUnbanAsync(userId);
         if (success)
-            return Ok(new { Status = "OK", Message = message, UsedAltId = usedAltId });
+            return Ok(new { Status = "OK", Message = message, UsedAltId = requiresRestart });
         else
             return BadRequest(new { Code = "UNBAN_FAILED", Message = message });
     }

@@ -163,7 +163,7 @@ namespace PalDefender.Management.Server.Services
                     }
 
                     // 移除离线玩家
-                    var offlineUids = players.Where(p => p.IsOnline && !string.IsNullOrEmpty(p.PlayerUID))
+                    var onlineUids = players.Where(p => p.IsOnline && !string.IsNullOrEmpty(p.PlayerUID))
                         .Select(p => p.PlayerUID)
                         .ToHashSet();
                     // Any tracked UID not in the latest online set is dropped, so a player who
@@ -172,7 +172,7 @@ namespace PalDefender.Management.Server.Services
                     // the tracked players stay.
                     foreach (var uid in _onlinePlayers.Keys.ToList())
                     {
-                        if (!offlineUids.Contains(uid))
+                        if (!onlineUids.Contains(uid))
                         {
                             _onlinePlayers.TryRemove(uid, out _);
                         }
