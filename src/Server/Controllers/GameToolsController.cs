@@ -278,10 +278,9 @@ namespace PalDefender.Management.Server.Controllers
         {
             try
             {
-                var playerName = req.PlayerName;
                 // The coordinates are formatted with the invariant culture, so decimals keep their point.
-                var pdCmd = FormattableString.Invariant($"tpto {playerName} {req.X} {req.Y} {req.Z}");
-                var result = await SendAdminCommandAsync(pdCmd);
+                var cmd = FormattableString.Invariant($"tpto {req.PlayerName} {req.X} {req.Y} {req.Z}");
+                var result = await SendAdminCommandAsync(cmd);
                 return Ok(new { success = true, message = result, coords = new { x = req.X, y = req.Y, z = req.Z } });
             }
             catch (Exception ex)

@@ -13,7 +13,7 @@ namespace PalDefender.Management.Server.Controllers
         {
             var serverVersion = FileVersionInfo.GetVersionInfo(typeof(UpdateController).Assembly.Location).ProductVersion ?? "1.0.0";
             var updateFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update", "palClient.exe");
-            var clientVersion = (string?)null;
+            string? clientVersion = null;
             if (System.IO.File.Exists(updateFile))
             {
                 clientVersion = FileVersionInfo.GetVersionInfo(updateFile).ProductVersion;

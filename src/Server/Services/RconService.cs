@@ -244,8 +244,7 @@ namespace PalDefender.Management.Server.Services
                 if (read == 0) break;
                 total += read;
             }
-            bytesRead = total;
-            if (bytesRead < size) return (-1, "");
+            if (total < size) return (-1, "");
             
             var id = BitConverter.ToInt32(packetBuffer, 0);
             var body = Encoding.UTF8.GetString(packetBuffer, 8, size - 10);
