@@ -14,6 +14,7 @@ public class TeleportController : ControllerBase
     private readonly PalDefenderService _pdService;
     private readonly IConfiguration _configuration;
     private string CommandFilePath => _configuration["AdminCommandsMod:RemoteCommandFile"] ?? "";
+    private string ResultFilePath => _configuration["AdminCommandsMod:RemoteResultFile"] ?? "";
 
     public TeleportController(RconService rconService, PalDefenderService pdService, IConfiguration configuration)
     {
@@ -90,14 +91,13 @@ public class TeleportController : ControllerBase
         if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
             Directory.CreateDirectory(dir);
         // 先清空结果文件再写命令，Mod 很快写回的结果不会被清掉
-        var resultFile = _configuration["AdminCommandsMod:RemoteResultFile"] ?? "";
-        if (System.IO.File.Exists(resultFile)) { try { System.IO.File.WriteAllText(resultFile, ""); } catch { } }
+        if (System.IO.File.Exists(ResultFilePath)) { try { System.IO.File.WriteAllText(ResultFilePath, ""); } catch { } }
         await System.IO.File.AppendAllTextAsync(CommandFilePath, cmd + "\n");
     }
 
     private async Task<string> WaitForResultAsync()
     {
-        var resultFile = _configuration["AdminCommandsMod:RemoteResultFile"] ?? "";
+        var resultFile = ResultFilePath;
         if (string.IsNullOrEmpty(resultFile) || !System.IO.File.Exists(resultFile))
             return "命令已发送（未获取到执行结果，可能 Mod 未安装或未启动）";
 
